@@ -10,6 +10,7 @@ namespace FPDKLib {
 		/// </summary>
 		public static Tuple<int, string> MakeHello(string userPin) {
 			Logger.Info("Enter MakeHello", moduleName);
+			FPDKCrypt.UserPin = userPin;
 			Logger.Info("Invoke FPDKCrypt.OpenDevice", moduleName);
 			int rv = FPDKCrypt.OpenDevice(userPin);
 			if(rv != 0) {

@@ -49,6 +49,13 @@ namespace FPDKLib {
 
 		static readonly string moduleName = "FPDKCrypt";
 
+		/// <summary>
+		/// Flags accepted where SignData takes its flag.
+		/// </summary>
+		public static class SignDataType {
+			public const int SignDataType_Detached = 0x400000;
+		}
+
 		static void SetDeviceParam(string userPin) {
 			Logger.Info("Enter SetDeviceParam", moduleName);
 			if(ctl.IsDeviceOpened() != 0) {
@@ -100,8 +107,6 @@ namespace FPDKLib {
 		public static int MakeClientAuthCode() {
 			Logger.Info("Enter MakeClientAuthCode", moduleName);
 			int rv = 0;
-			// Opens with the PIN set through UserPin, not the one passed to OpenDevice earlier; if
-			// never set it stays empty.
 			rv = OpenDevice(_userPin);
 			Logger.Info(string.Format("ErrorCode: {0} ErrorMessage: {1}", ctl.ErrCode, ctl.ErrMsg), moduleName);
 			if(rv != 0) return rv;

@@ -329,7 +329,7 @@ namespace FPDKLib
 
         private string ExecuteScript(string sExpression, string sCode)
         {
-            Type obj_type = Type.GetTypeFromCLSID(new Guid("0E59F1D5-1FBE-11D0-8FF2-00A0D10038BC"));  //用com来执行js脚本
+            Type obj_type = Type.GetTypeFromCLSID(new Guid("0E59F1D5-1FBE-11D0-8FF2-00A0D10038BC")) ?? Type.GetType("MSScriptControl.ScriptControl, MSScriptControl");  //用com来执行js脚本
             dynamic c = Activator.CreateInstance(obj_type);
             c.UseSafeSubset = true;
             c.Language = "JScript";

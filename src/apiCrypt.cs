@@ -111,7 +111,7 @@ namespace FPDKLib
         /// flag 0 selects provider type 1 (RSA). Any other flag value selects provider type 2050
         /// with the fixed SM2 container.
         /// </summary>
-        public static Tuple<int, string> verifyPinApi(string userPin, int flag)
+        public static Tuple<int, string> verifyPinApi(string userPin, int flag = 0)
         {
             Logger.Info("Enter verifyPinApi", moduleName);
 
@@ -208,7 +208,7 @@ namespace FPDKLib
         /// Begins the handshake. The returned clientHello is the value that ClientAuthApi later
         /// pairs with the server's reply.
         /// </summary>
-        public static Tuple<int, string, string> ClientHelloApi(int flag)
+        public static Tuple<int, string, string> ClientHelloApi(int flag = 0)
         {
             Logger.Info("Enter ClientHelloApi", moduleName);
 
@@ -266,7 +266,7 @@ namespace FPDKLib
         /// serverpacket is the server's answer to the client hello, and it is sent exactly as
         /// given. The third item returned is the clientAuth value, or null when the code is not 0.
         /// </summary>
-        public static Tuple<int, string, string> ClientAuthApi(string certpassword, string serverpacket , int flag)
+        public static Tuple<int, string, string> ClientAuthApi(string certpassword, string serverpacket , int flag = 0)
         {
             Logger.Info("Enter ClientAuthApi", moduleName);
 
@@ -328,7 +328,7 @@ namespace FPDKLib
         /// GBECSM3. Both send the same dwFlag, and both use the flag-to-provider mapping of
         /// verifyPinApi.
         /// </summary>
-        public static Tuple<int, string, string> SignDataApi(string certPass, string data , int flag)
+        public static Tuple<int, string, string> SignDataApi(string certPass, string data , int flag = 0)
         {
             Logger.Info("Enter SignDataApi", moduleName);
 
