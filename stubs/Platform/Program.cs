@@ -55,7 +55,9 @@ namespace Platform
 
         internal HashSet<string> applied = new HashSet<string>();
         internal List<string> modifications = new List<string>();
-        internal string token, previousToken, qrhzSignature, tsqrhzSignature, randomKey, qrsbRandom;
+        internal string token, previousToken, randomKey, qrsbRandom;
+        /// <summary>The last summary signature handed out, by purpose ("dk" or "ts").</summary>
+        internal Dictionary<string, string> summarySignatures = new Dictionary<string, string>();
         internal bool locked;
         internal X509Certificate2 keyCertificate;
 
@@ -379,20 +381,13 @@ namespace Platform
         {
             string summary = Summary(tp, purpose, tp.ssq, false);
             string signature = Convert.ToHexString(HMACSHA256.HashData(secret, Encoding.UTF8.GetBytes(tp.nsrsbh + summary)));
-            if (purpose == "dk")
-            {
-                tp.qrhzSignature = signature;
-            }
-            else
-            {
-                tp.tsqrhzSignature = signature;
-            }
+            tp.summarySignatures[purpose] = signature;
             return Answer("200", summary + "*" + signature);
         }
 
         private Dictionary<string, object> Commit(Taxpayer tp, Dictionary<string, string> p, string purpose)
         {
-            string expected = purpose == "dk" ? tp.qrhzSignature : tp.tsqrhzSignature;
+            string expected = tp.summarySignatures.GetValueOrDefault(purpose);
             if (expected == null || p.GetValueOrDefault("signature") != expected)
             {
                 return Answer("0", "汇总签名不符，请重新汇总");
