@@ -80,7 +80,7 @@ namespace Platform
         private readonly PlatformData data;
         private readonly Dictionary<string, SessionOperation> operations;
         private readonly Dictionary<string, (string serverHello, X509Certificate2 cert)> hellos = new();
-        private readonly Dictionary<string, (string ts, string funType)> issuedTs = new();
+        private readonly Dictionary<string, (string ts, string funType, string token)> issuedTs = new();
         private readonly byte[] secret = RandomNumberGenerator.GetBytes(32);
 
         public TaxPlatform(string dataFile)
@@ -170,7 +170,7 @@ namespace Platform
             if (path == "/querymm")
             {
                 string ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-                issuedTs[p["cert"]] = (ts, p["funType"]);
+                issuedTs[p["cert"]] = (ts, p["funType"], data.taxpayers.FirstOrDefault(t => t.nsrsbh == p["cert"])?.token);
                 return new Dictionary<string, object> { ["ts"] = ts, ["page"] = data.version };
             }
             if (!operations.TryGetValue(op, out SessionOperation operation))
@@ -254,14 +254,14 @@ namespace Platform
             return Answer("3", tp.token, Uri.EscapeDataString("欢迎，" + tp.nsrmc), tp.ssq);
         }
 
-        /// <summary>publickey is jm_md5 of the fields the page script joins for the ts last issued to this taxpayer.</summary>
+        /// <summary>publickey is jm_md5 of the fields the page script joins for the ts last issued to this taxpayer, with the token current when it was issued.</summary>
         private bool PublicKeyMatches(Taxpayer tp, Dictionary<string, string> p)
         {
             if (!issuedTs.TryGetValue(tp.nsrsbh, out var issued) || issued.ts != p.GetValueOrDefault("ts"))
             {
                 return false;
             }
-            string fields = issued.funType == "02" ? tp.nsrsbh + tp.token + issued.ts + data.version : tp.nsrsbh + issued.ts + data.version + tp.token;
+            string fields = issued.funType == "02" ? tp.nsrsbh + issued.token + issued.ts + data.version : tp.nsrsbh + issued.ts + data.version + issued.token;
             return p["publickey"] == Md5(fields);
         }
 
