@@ -2824,7 +2824,7 @@ namespace FPDKLib
             string maxyf = GetKey(5).Split(new char[] { ';' })[0];
             foreach (string yf in tmp)
             {
-                if (maxyf != yf.Substring(0, 6))
+                if (yf.Length < 6 || maxyf != yf.Substring(0, 6))
                 {
                     continue;
                 }

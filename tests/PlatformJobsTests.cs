@@ -107,6 +107,21 @@ namespace FPDKLib.Tests
             Assert.Equal("202610=1=2=1=1;202611=1=0=0=0", helper.GetLastResult());
             Assert.Equal(1, helper.Hqhtyf());
             Assert.Equal("202611", helper.GetLastResult());
+
+            // A taxpayer with no month on record yet.
+            string dataFile = Path.GetTempFileName();
+            File.WriteAllText(dataFile, "{\"version\":\"3.0.12\",\"taxpayers\":[{\"nsrsbh\":\"91330100MA2STUB01X\",\"nsrmc\":\"N\",\"password\":\"Pt123456\"}]}");
+            try
+            {
+                using var newcomer = new PlatformSession(dataFile);
+                helper = newcomer.LoggedIn();
+                Assert.Equal(1, helper.Hqhtyf());
+                Assert.Equal("", helper.GetLastResult());
+            }
+            finally
+            {
+                File.Delete(dataFile);
+            }
         }
 
         [Fact]

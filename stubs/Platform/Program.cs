@@ -327,9 +327,9 @@ namespace Platform
 
         private Dictionary<string, object> Qrgycx(Taxpayer tp, Dictionary<string, string> p)
         {
-            var months = tp.invoices.Where(i => i.gx == "dk" && i.ssq != "").Select(i => i.ssq).Concat(tp.signed).Append(tp.ssq).Distinct().OrderBy(m => m).ToList();
+            var months = tp.invoices.Where(i => i.gx == "dk" && i.ssq != "").Select(i => i.ssq).Concat(tp.signed).Append(tp.ssq).Where(m => !string.IsNullOrEmpty(m)).Distinct().OrderBy(m => m).ToList();
             string list = string.Join(";", months.Select(m => string.Join("=", m, "1", Period(tp, "dk", m).Count(), Flag(tp.Applied(m)), Flag(tp.signed.Contains(m)))));
-            return Answer("200", null, list, null, months.Last());
+            return Answer("200", null, list, null, months.LastOrDefault());
         }
 
         private Dictionary<string, object> Gxtj(Taxpayer tp, Dictionary<string, string> p)
