@@ -123,12 +123,12 @@ namespace FPDKLib
 
                 if (flag== 0)
                 {
-                    parameters.Add("password", userPin);
+                    parameters.Add("password", Uri.EscapeDataString(userPin));
                     parameters.Add("dwProvType", "1");
                 }
                 else
                 {
-                    parameters.Add("password", userPin);
+                    parameters.Add("password", Uri.EscapeDataString(userPin));
                     parameters.Add("dwProvType", "2050");
                     // The container name is the same in every SM2 call in this class, so all of
                     // them must point at the same key.
@@ -263,8 +263,8 @@ namespace FPDKLib
         }
 
         /// <summary>
-        /// serverpacket is the server's answer to the client hello, and it is sent exactly as
-        /// given. The third item returned is the clientAuth value, or null when the code is not 0.
+        /// serverpacket is the server's answer to the client hello; it is form-encoded, as the password
+        /// is. The third item returned is the clientAuth value, or null when the code is not 0.
         /// </summary>
         public static Tuple<int, string, string> ClientAuthApi(string certpassword, string serverpacket , int flag = 0)
         {
@@ -274,22 +274,22 @@ namespace FPDKLib
             {
                 string url = "https://127.0.0.1:28000/api/clientAuth";
 
-                // Only the password is escaped, using Uri.EscapeUriString. serverHello and the
-                // other values go into the body unchanged.
-                string unescaped = Uri.EscapeUriString(certpassword);
+                // The password and serverHello are escaped with Uri.EscapeDataString; the other
+                // values are fixed.
+                string unescaped = Uri.EscapeDataString(certpassword);
 
                 Dictionary<string, string> parameters = new Dictionary<string, string>();
 
                 if (flag == 0)
                 {
                     parameters.Add("password", unescaped);
-                    parameters.Add("serverHello", serverpacket);
+                    parameters.Add("serverHello", Uri.EscapeDataString(serverpacket));
                     parameters.Add("dwProvType", "1");
                 }
                 else
                 {
                     parameters.Add("password", unescaped);
-                    parameters.Add("serverHello", serverpacket);
+                    parameters.Add("serverHello", Uri.EscapeDataString(serverpacket));
                     parameters.Add("dwProvType", "2050");
                     parameters.Add("strContainer", "//SM2/SM2CONTAINER0002");
                 }
@@ -326,7 +326,7 @@ namespace FPDKLib
         /// <summary>
         /// Signs data and returns p7Signature as the third item. RSA uses SHA1withRSA and SM2 uses
         /// GBECSM3. Both send the same dwFlag, and both use the flag-to-provider mapping of
-        /// verifyPinApi.
+        /// verifyPinApi. data goes into the body as given: the caller form-encodes it.
         /// </summary>
         public static Tuple<int, string, string> SignDataApi(string certPass, string data , int flag = 0)
         {
@@ -340,7 +340,7 @@ namespace FPDKLib
 
                 if (flag == 0)
                 {
-                    parameters.Add("password", certPass);
+                    parameters.Add("password", Uri.EscapeDataString(certPass));
                     parameters.Add("data", data);
                     parameters.Add("signAlgId", "SHA1withRSA");
                     // dwFlag is passed to the service as a literal hex string, not as a number.
@@ -349,7 +349,7 @@ namespace FPDKLib
                 }
                 else
                 {
-                    parameters.Add("password", certPass);
+                    parameters.Add("password", Uri.EscapeDataString(certPass));
                     parameters.Add("data", data);
                     parameters.Add("signAlgId", "GBECSM3");
                     parameters.Add("dwFlag", "0x400000");

@@ -219,7 +219,7 @@ namespace Platform
             {
                 return Answer("0", "客户端认证请求无效");
             }
-            string serverRandom = RandomHex(16), serverHello = RandomHex(32);
+            string serverRandom = RandomHex(16), serverHello = Convert.ToBase64String(RandomNumberGenerator.GetBytes(256));
             hellos[serverRandom] = (serverHello, cert);
             return Answer("1", serverHello, serverRandom);
         }
