@@ -2102,15 +2102,17 @@ namespace FPDKLib
 
 
                 string downloadURL = urlMaker.DOWNLOADURL;
+                //状态可为 0 或 ('0') 两种写法
+                string zt = gxzt.Trim('(', '\'', ')');
                 Dictionary<string, string> dmln = new Dictionary<string, string>
                     {
                         {"cert", taxCode},
                         {"type", "HELLO"},
                         {"token", token},
-                        {"kprq_q", (gxzt == "('0')" ? kprq_q : DateTime.Now.ToString("yyyy-MM-dd"))},
-                        {"kprq_z", (gxzt == "('0')" ? kprq_z : DateTime.Now.ToString("yyyy-MM-dd"))},
-                        {"hxrq_q", (gxzt == "('1')" ? kprq_q : DateTime.Now.ToString("yyyy-MM-dd"))},
-                        {"hxrq_z", (gxzt == "('1')" ? kprq_z : DateTime.Now.ToString("yyyy-MM-dd"))},
+                        {"kprq_q", (zt == "0" ? kprq_q : DateTime.Now.ToString("yyyy-MM-dd"))},
+                        {"kprq_z", (zt == "0" ? kprq_z : DateTime.Now.ToString("yyyy-MM-dd"))},
+                        {"hxrq_q", (zt == "1" ? kprq_q : DateTime.Now.ToString("yyyy-MM-dd"))},
+                        {"hxrq_z", (zt == "1" ? kprq_z : DateTime.Now.ToString("yyyy-MM-dd"))},
                         {"xfsbh", xfsbh},
                         {"hxzt", gxzt},
                         {"ymbb", GetBB()},

@@ -202,8 +202,11 @@ namespace FPDKLib.Tests
             Assert.Equal(1, helper.Download("2026-10-10", "2026-11-12", "", "('0')"));
             Assert.Matches("^[0-9A-F]{16}$", helper.GetLastResult());
             Assert.Equal("3300194130,00100002,2026-10-12,91330100MA2SELL02B,5000.00,650.00\n3300194130,00100101,2026-11-03,91330100MA2SELL01A,20000.00,2600.00\n3300194130,00100102,2026-11-10,91330100MA2SELL01A,8000.00,1040.00", helper.GetKey(2));
-            Assert.Equal(1, helper.Download("2026-11-01", "2026-11-20", "91330100MA2SELL02B", "1"));
-            Assert.Equal("3300194130,00100103,2026-11-15,91330100MA2SELL02B,3000.00,390.00\n3300194130,00100104,2026-11-20,91330100MA2SELL02B,1200.00,156.00", helper.GetKey(2));
+            // A plain status code keeps the caller's range: issue dates for "0", selection dates for "1".
+            Assert.Equal(1, helper.Download("2026-10-10", "2026-11-12"));
+            Assert.Equal(3, helper.GetKey(2).Split('\n').Length);
+            Assert.Equal(1, helper.Download("2026-10-01", "2026-10-31", "91330100MA2SELL02B", "1"));
+            Assert.Equal("3300194130,00100002,2026-10-12,91330100MA2SELL02B,5000.00,650.00", helper.GetKey(2));
             Assert.Equal(1, helper.DownloadDktj("202610"));
             Assert.Equal("1,3300194130,00100001,2026-10-08,91330100MA2SELL01A,杭州示例供应有限公司,10000.00,1300.00,1300.00,2026-10-20;2,3300194130,00100002,2026-10-12,91330100MA2SELL02B,宁波示例材料有限公司,5000.00,650.00,650.00,2026-10-20", helper.GetLastResult());
             Assert.Equal("3300194130,00100001,2026-10-08,91330100MA2SELL01A,10000.00,1300.00\n3300194130,00100002,2026-10-12,91330100MA2SELL02B,5000.00,650.00", helper.GetKey(2));

@@ -56,6 +56,8 @@ namespace Platform
         internal HashSet<string> applied = new HashSet<string>();
         internal List<string> modifications = new List<string>();
         internal string token, previousToken, randomKey, qrsbRandom;
+        /// <summary>The invoices of the file that randomKey fetches.</summary>
+        internal List<Invoice> download = new List<Invoice>();
         /// <summary>The last summary signature handed out, by purpose ("dk" or "ts").</summary>
         internal Dictionary<string, string> summarySignatures = new Dictionary<string, string>();
         internal bool locked;
@@ -120,8 +122,8 @@ namespace Platform
                 ["/dkrzsb:sqscdktjbb"] = new("key2", false, Sqtj),
                 ["/dkrzsb:qxsb"] = new("key2", false, Cxtj),
                 ["/dkrzsb:qrsb"] = new(null, false, Qrsb),
-                ["/download"] = new("key3", false, (tp, p) => Answer("1", tp.randomKey = RandomHex(8))),
-                ["/download/file"] = new(null, false, (tp, p) => File(p["randomKey"] == tp.randomKey, tp.invoices.Where(i => Within(i.kprq, p["kprq_q"], p["kprq_z"]) && Matches(p, "xfsbh", i.xfsbh)))),
+                ["/download"] = new("key3", false, Download),
+                ["/download/file"] = new(null, false, (tp, p) => File(p["randomKey"] == tp.randomKey, tp.download)),
                 ["/downloadtjsj"] = new(null, false, (tp, p) => Answer("200")),
                 ["/downloadtjsj:dkfpmxxzsl"] = new(null, false, (tp, p) => Answer("200", null, Period(tp, "dk", p["tjyf"]).Any() ? "0" : "1")),
                 ["/downloadtjsj/file"] = new(null, false, (tp, p) => File(p["randomKey"] == "0", Period(tp, "dk", p["tjyf"]))),
@@ -330,6 +332,14 @@ namespace Platform
             var months = tp.invoices.Where(i => i.gx == "dk" && i.ssq != "").Select(i => i.ssq).Concat(tp.signed).Append(tp.ssq).Where(m => !string.IsNullOrEmpty(m)).Distinct().OrderBy(m => m).ToList();
             string list = string.Join(";", months.Select(m => string.Join("=", m, "1", Period(tp, "dk", m).Count(), Flag(tp.Applied(m)), Flag(tp.signed.Contains(m)))));
             return Answer("200", null, list, null, months.LastOrDefault());
+        }
+
+        /// <summary>Prepares the file the request asks for: the invoices issued in kprq_q..kprq_z, or with hxzt 1 those selected in hxrq_q..hxrq_z, of the seller given.</summary>
+        private Dictionary<string, object> Download(Taxpayer tp, Dictionary<string, string> p)
+        {
+            bool selected = p["hxzt"].Trim('(', '\'', ')') == "1";
+            tp.download = tp.invoices.Where(i => (selected ? Within(i.gxrq, p["hxrq_q"], p["hxrq_z"]) : Within(i.kprq, p["kprq_q"], p["kprq_z"])) && Matches(p, "xfsbh", i.xfsbh)).ToList();
+            return Answer("1", tp.randomKey = RandomHex(8));
         }
 
         private Dictionary<string, object> Gxtj(Taxpayer tp, Dictionary<string, string> p)
