@@ -126,6 +126,7 @@ namespace FPDKLib
                 FileStream bbfs = new FileStream(bbFile, FileMode.Open);
                 StreamReader bbs = new StreamReader(bbfs);
                 bbno = bbs.ReadLine();
+                bbs.Close();
             }
             Logger.Info(bbno, moduleName);
             return bbno;
@@ -338,7 +339,10 @@ namespace FPDKLib
             {
                 return c.Eval(sExpression).ToString();
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, moduleName);
+            }
             return null;
         }
 
@@ -1835,6 +1839,7 @@ namespace FPDKLib
                 else
                 {
                     Logger.Error(string.Format("Convert error key1={0}", response.key1), moduleName);
+                    retCode = -1;
                     if (response.key1 == "n4100004")
                     {
                         Logger.Info("retCode: " + response.key1, moduleName);
@@ -3944,7 +3949,7 @@ namespace FPDKLib
                 else
                 {
                     Logger.Error(string.Format("Convert error key1={0}", response.key1), moduleName);
-
+                    retCode = -1;
                 }
                 ErrorDispatcher(retCode);
                 return retCode;
