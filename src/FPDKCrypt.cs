@@ -129,8 +129,9 @@ namespace FPDKLib {
 			if(rv != 0) return null;
 
 			ctl.ChangePinEx();
-
-			return ctl.ErrCode;
+			rv = ctl.ErrCode;
+			ctl.CloseDevice();
+			return rv;
 		}
 
 		public static int SignData(string data, string signTime, int flag = 0) {

@@ -14,8 +14,8 @@ namespace FPDKLib
         private const string ERROR_NETWORK = "网络连接错误";
 
         /// <summary>
-        /// Returns the response body, or null on any failure. Callers get no exception from here,
-        /// so they see failure only as a null string.
+        /// Returns the response body. A network or HTTP error reaches the caller as its
+        /// WebException; any other failure gives null.
         /// </summary>
         public static string Post(string uri, string post_data)
         {
@@ -32,10 +32,9 @@ namespace FPDKLib
                 request.KeepAlive = false;
                 request.ProtocolVersion = HttpVersion.Version10;
                 request.Method = "POST";
-                // The body is encoded as ASCII, so any non-ASCII character in a value reaches the
-                // service as '?'. Values are appended unencoded, so an '&' or '=' inside a value
-                // splits it into extra fields.
-                byte[] postData = Encoding.ASCII.GetBytes(post_data);
+                // The body is UTF-8. Values are appended as the callers give them, so each caller
+                // form-encodes a value that may hold '&', '+', '=' or non-ASCII text.
+                byte[] postData = Encoding.UTF8.GetBytes(post_data);
                 request.ContentType = "application/x-www-form-urlencoded";
                 // ContentLength must equal the byte count written below, or the request stream
                 // will reject the write or the request will be incomplete.
@@ -56,7 +55,7 @@ namespace FPDKLib
             catch (WebException e)
             {
                 Logger.Error(e, moduleName);
-                return null;
+                throw;
             }
             catch (Exception e)
             {
@@ -81,8 +80,8 @@ namespace FPDKLib
 
                 string retString = Post(url, parameters);
 
-                // If Post failed, retString is null and DeserializeObject throws. That exception
-                // is caught below and returns -1 rather than -2.
+                // A network error from Post is caught below as -2. If Post failed otherwise,
+                // retString is null and DeserializeObject throws, which returns -1.
                 var response = JsonConvert.DeserializeObject<ResponseInterfaceModel>(retString);
 
                 // The code comes back as a string. A missing or non-numeric value makes int.Parse
