@@ -1022,6 +1022,7 @@ namespace FPDKLib
                 {
                     Logger.Error(string.Format("Convert error key1={0}", response.key1), moduleName);
                     lastResult = "错误码：" + response.key1 + ",描述：" + response.key2;
+                    retCode = -1;
                 }
                 return retCode;
             }
