@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -109,19 +108,10 @@ namespace FPDKLib.Tests
             Assert.Equal("202611", helper.GetLastResult());
 
             // A taxpayer with no month on record yet.
-            string dataFile = Path.GetTempFileName();
-            File.WriteAllText(dataFile, "{\"version\":\"3.0.12\",\"taxpayers\":[{\"nsrsbh\":\"91330100MA2STUB01X\",\"nsrmc\":\"N\",\"password\":\"Pt123456\"}]}");
-            try
-            {
-                using var newcomer = new PlatformSession(dataFile);
-                helper = newcomer.LoggedIn();
-                Assert.Equal(1, helper.Hqhtyf());
-                Assert.Equal("", helper.GetLastResult());
-            }
-            finally
-            {
-                File.Delete(dataFile);
-            }
+            using var newcomer = new PlatformSession("{\"version\":\"3.0.12\",\"taxpayers\":[{\"nsrsbh\":\"91330100MA2STUB01X\",\"nsrmc\":\"N\",\"password\":\"Pt123456\"}]}");
+            helper = newcomer.LoggedIn();
+            Assert.Equal(1, helper.Hqhtyf());
+            Assert.Equal("", helper.GetLastResult());
         }
 
         [Fact]
@@ -307,23 +297,14 @@ namespace FPDKLib.Tests
         [Fact]
         public void QueriesReadEveryPageOf2000()
         {
-            string dataFile = Path.GetTempFileName();
             var invoices = Enumerable.Range(1, 4500).Select(n => string.Format("{{\"fpdm\":\"{0}\",\"fphm\":\"{1:D8}\",\"kprq\":\"2026-11-05\",\"xfsbh\":\"S\",\"xfmc\":\"M\",\"je\":1,\"se\":0.13}}", Fpdm, n));
-            File.WriteAllText(dataFile, "{\"version\":\"3.0.12\",\"taxpayers\":[{\"nsrsbh\":\"91330100MA2STUB01X\",\"nsrmc\":\"N\",\"password\":\"Pt123456\",\"ssq\":\"202611\",\"invoices\":[" + string.Join(",", invoices) + "]}]}");
-            try
-            {
-                using var platform = new PlatformSession(dataFile);
-                FPDKHelper helper = platform.LoggedIn();
+            using var platform = new PlatformSession("{\"version\":\"3.0.12\",\"taxpayers\":[{\"nsrsbh\":\"91330100MA2STUB01X\",\"nsrmc\":\"N\",\"password\":\"Pt123456\",\"ssq\":\"202611\",\"invoices\":[" + string.Join(",", invoices) + "]}]}");
+            FPDKHelper helper = platform.LoggedIn();
 
-                Assert.Equal(1, helper.Gxcx());
-                string[] rows = helper.GetLastResult().Split(';');
-                Assert.Equal(4500, rows.Length);
-                Assert.Equal(4500, rows.Select(r => r.Split(',')[1]).Distinct().Count());
-            }
-            finally
-            {
-                File.Delete(dataFile);
-            }
+            Assert.Equal(1, helper.Gxcx());
+            string[] rows = helper.GetLastResult().Split(';');
+            Assert.Equal(4500, rows.Length);
+            Assert.Equal(4500, rows.Select(r => r.Split(',')[1]).Distinct().Count());
         }
     }
 }

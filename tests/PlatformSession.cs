@@ -1,11 +1,13 @@
 using System;
+using System.IO;
 using System.Linq;
 using Microsoft.AspNetCore.Builder;
 
 namespace FPDKLib.Tests
 {
     /// <summary>
-    /// Starts the platform stand-in in this process on a free port, with its own fresh state.
+    /// Starts the platform stand-in in this process on a free port, with its own fresh state: that
+    /// of platform.json, or of the data given in the same shape.
     /// </summary>
     internal sealed class PlatformSession : IDisposable
     {
@@ -14,9 +16,20 @@ namespace FPDKLib.Tests
 
         private readonly WebApplication app;
 
-        internal PlatformSession(string dataFile = null)
+        internal PlatformSession(string data = null)
         {
-            app = Platform.Program.Start(0, dataFile);
+            if (data == null)
+            {
+                app = Platform.Program.Start(0);
+            }
+            else
+            {
+                // The platform reads its data file once, at start.
+                string dataFile = Path.GetTempFileName();
+                File.WriteAllText(dataFile, data);
+                app = Platform.Program.Start(0, dataFile);
+                File.Delete(dataFile);
+            }
             Url = app.Urls.First();
         }
 
