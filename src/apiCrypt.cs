@@ -275,19 +275,19 @@ namespace FPDKLib
 
                 // The password and serverHello are escaped with Uri.EscapeDataString; the other
                 // values are fixed.
-                string unescaped = Uri.EscapeDataString(certpassword);
+                string escapedPassword = Uri.EscapeDataString(certpassword);
 
                 Dictionary<string, string> parameters = new Dictionary<string, string>();
 
                 if (flag == 0)
                 {
-                    parameters.Add("password", unescaped);
+                    parameters.Add("password", escapedPassword);
                     parameters.Add("serverHello", Uri.EscapeDataString(serverpacket));
                     parameters.Add("dwProvType", "1");
                 }
                 else
                 {
-                    parameters.Add("password", unescaped);
+                    parameters.Add("password", escapedPassword);
                     parameters.Add("serverHello", Uri.EscapeDataString(serverpacket));
                     parameters.Add("dwProvType", "2050");
                     parameters.Add("strContainer", "//SM2/SM2CONTAINER0002");
