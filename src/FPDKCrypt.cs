@@ -83,11 +83,7 @@ namespace FPDKLib {
 				Logger.Info("Invoke ctl.OpenDeviceEx", moduleName);
 				ctl.OpenDeviceEx(userPassword);
 			}
-			if(ctl.ErrCode != 0 && ctl.ErrCode != -1) {
-				return ctl.ErrCode;
-			}
-			else
-				return ctl.ErrCode;
+			return ctl.ErrCode;
 		}
 
 		public static int MakeClientHello() {
@@ -106,8 +102,7 @@ namespace FPDKLib {
 
 		public static int MakeClientAuthCode() {
 			Logger.Info("Enter MakeClientAuthCode", moduleName);
-			int rv = 0;
-			rv = OpenDevice(_userPin);
+			int rv = OpenDevice(_userPin);
 			Logger.Info(string.Format("ErrorCode: {0} ErrorMessage: {1}", ctl.ErrCode, ctl.ErrMsg), moduleName);
 			if(rv != 0) return rv;
 
@@ -136,8 +131,7 @@ namespace FPDKLib {
 
 		public static int SignData(string data, string signTime, int flag = 0) {
 			Logger.Info("Enter SignData", moduleName);
-			int rv = 0;
-			rv = OpenDevice(_userPin);
+			int rv = OpenDevice(_userPin);
 			if(rv != 0) return rv;
 
 			// data.Length counts UTF-16 chars, not bytes.
