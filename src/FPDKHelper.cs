@@ -268,13 +268,13 @@ namespace FPDKLib
                 if (cryptType == 0)
                 {
                     Logger.Info("Invoke ClientAuthApi", moduleName);
-                    Tuple<int, string, string> http_ClientAuthApi = apiCrypt.ClientAuthApi(password, serverPacket);
-                    if (http_ClientAuthApi.Item1 != 0)
+                    Tuple<int, string, string> authApi = apiCrypt.ClientAuthApi(password, serverPacket);
+                    if (authApi.Item1 != 0)
                     {
-                        return new Tuple<int, string, string, string>(http_ClientAuthApi.Item1, http_ClientAuthApi.Item2, "", "");
+                        return new Tuple<int, string, string, string>(authApi.Item1, authApi.Item2, "", "");
                     }
 
-                    clientAuthCode = http_ClientAuthApi.Item3;
+                    clientAuthCode = authApi.Item3;
                 }
                 else
                 {
@@ -587,15 +587,15 @@ namespace FPDKLib
             try
             {
                 Logger.Info("Enter Quit", moduleName);
-                string loginURL = urlMaker.QuitURL;
-                Dictionary<string, string> login = new Dictionary<string, string>
+                string quitURL = urlMaker.QuitURL;
+                Dictionary<string, string> quit = new Dictionary<string, string>
                     {
                         {"cert", taxCode},
                         {"token", token},
                         {"_", CountNumber.Number.ToString()}
                     };
 
-                response = HttpHelper.SendRequest(loginURL, null, login, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                response = HttpHelper.SendRequest(quitURL, null, quit, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
                 int retCode;
 
                 if (int.TryParse(response.key1, out retCode))
@@ -634,15 +634,15 @@ namespace FPDKLib
             try
             {
                 Logger.Info("Enter DetectWebsite", moduleName);
-                string loginURL = urlMaker.TEST;
+                string testURL = urlMaker.TEST;
 
                 //post请求
-                Dictionary<string, string> login = new Dictionary<string, string>
+                Dictionary<string, string> test = new Dictionary<string, string>
                     {
                         {"ymbb", GetBB()},
                         {"_", CountNumber.Number.ToString()}
                     };
-                HttpHelper.SendRequest(loginURL, null, login, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                HttpHelper.SendRequest(testURL, null, test, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
                 return 0;
             }
             catch (WebException err)
@@ -1169,7 +1169,7 @@ namespace FPDKLib
                 {
 
                     Logger.Info(string.Format("QrgycxTest - try Qrgycx i={0} time", i), moduleName);
-                    returnValue = QrgycxOld();
+                    returnValue = QrgycxOnce();
                     if (returnValue == 1)
                     {
                         Logger.Info("Qrgycx结束 正常", moduleName);
@@ -1186,7 +1186,7 @@ namespace FPDKLib
                 return -1;
             }
         }
-        private int QrgycxOld()
+        private int QrgycxOnce()
         {
             try
             {
@@ -2110,7 +2110,7 @@ namespace FPDKLib
                 string downloadURL = urlMaker.DOWNLOADURL;
                 //状态可为 0 或 ('0') 两种写法
                 string zt = gxzt.Trim('(', '\'', ')');
-                Dictionary<string, string> dmln = new Dictionary<string, string>
+                Dictionary<string, string> download = new Dictionary<string, string>
                     {
                         {"cert", taxCode},
                         {"type", "HELLO"},
@@ -2127,7 +2127,7 @@ namespace FPDKLib
                         {"_", CountNumber.Number.ToString()}
                     };
                 Logger.Info("Invoke SendPostRequest", moduleName);
-                response = HttpHelper.SendRequest(downloadURL, null, dmln, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                response = HttpHelper.SendRequest(downloadURL, null, download, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
 
                 token = response.key3;
                 lastResult = response.key2;
@@ -2139,7 +2139,7 @@ namespace FPDKLib
                     if (retCode == 1)
                     {
                         string randomKey  = response.key2;
-                        dmln = new Dictionary<string, string>
+                        download = new Dictionary<string, string>
                     {
                         {"randomKey", randomKey},
                         {"token", token},
@@ -2156,7 +2156,7 @@ namespace FPDKLib
                     };
                         Logger.Info("Invoke SendPostRequest", "");
                         string downloadURL2 = urlMaker.DOWNLOADURL_ALTER + "ymbb=" + GetBB() + "&cert=" + taxCode;
-                        response = HttpHelper.SendRequest(downloadURL2, dmln, null, "POST", "text/html, application/xhtml+xml, */*");
+                        response = HttpHelper.SendRequest(downloadURL2, download, null, "POST", "text/html, application/xhtml+xml, */*");
                         
                         return retCode;
                     }
@@ -2579,7 +2579,7 @@ namespace FPDKLib
                 string dktjmx = GetLastResult();
 
                 string downloadURL = urlMaker.DOWNLOADTJSJ;
-                Dictionary<string, string> dmln = new Dictionary<string, string>
+                Dictionary<string, string> download = new Dictionary<string, string>
                     {
                         {"cert", taxCode},
                         {"type", "HELLO"},
@@ -2588,10 +2588,10 @@ namespace FPDKLib
                         {"_", CountNumber.Number.ToString()}
                     };
                 Logger.Info("Invoke SendPostRequest", moduleName);
-                response = HttpHelper.SendRequest(downloadURL, null, dmln, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                response = HttpHelper.SendRequest(downloadURL, null, download, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
 
                 if (response.key1 != "200") return -1;
-                dmln = new Dictionary<string, string>
+                download = new Dictionary<string, string>
                     {                        
                         {"id", "dkfpmxxzsl"},
                         {"cert", taxCode},
@@ -2608,13 +2608,13 @@ namespace FPDKLib
                         {"_", CountNumber.Number.ToString()}
                     };
                 Logger.Info("Invoke SendPostRequest", moduleName);
-                response = HttpHelper.SendRequest(downloadURL, null, dmln, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                response = HttpHelper.SendRequest(downloadURL, null, download, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
                 //"{resultMsg=, resultCode=200, randomKey=0}"
                 if (response.key1 != "200") return -1;
                 if (response.key3 != "0") return 0;
 
                 string downloadURL2 = urlMaker.DOWNLOADTJSJ_ALTER + "qt=wq&ymbb=" + GetBB();
-                dmln = new Dictionary<string, string>
+                download = new Dictionary<string, string>
                     {
                         {"randomKey", response.key3},
                         {"token", token},
@@ -2630,7 +2630,7 @@ namespace FPDKLib
                         {"_", CountNumber.Number.ToString()}
                     };
                 Logger.Info("Invoke SendPostRequest", moduleName);
-                response = HttpHelper.SendRequest(downloadURL2, dmln, null, "POST", "text/html, application/xhtml+xml, image/jxr, */*");
+                response = HttpHelper.SendRequest(downloadURL2, download, null, "POST", "text/html, application/xhtml+xml, image/jxr, */*");
 
                 return 1;
             }
@@ -2821,9 +2821,9 @@ namespace FPDKLib
         /// </summary>
         public int Hqhtyf()
         {
-            int gxcxret = QrgycxOld();
+            int qrgycxret = QrgycxOnce();
             string resultstr = "";
-            if (gxcxret != 1) return gxcxret;
+            if (qrgycxret != 1) return qrgycxret;
             //返回值形如 201908=1=0=1=1;201909=1=0=1=1;201910=1=0=1=1;201911=1=0=1=1
             string outresult = lastResult;
             string[] tmp = outresult.Split(new char[] { ';' });
@@ -2844,7 +2844,7 @@ namespace FPDKLib
                 }
             }
             lastResult = resultstr;
-            return gxcxret;
+            return qrgycxret;
         }
 
         /// <summary>
@@ -2878,23 +2878,23 @@ namespace FPDKLib
                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zzsfpV1.0.js");
                 string jsStr = File.ReadAllText(path);
 
-                string qrrzlxerrsuc = ExecuteScript(string.Format("{0}('{1}')", "jm_md5", tjstr), jsStr);
+                string sign = ExecuteScript(string.Format("{0}('{1}')", "jm_md5", tjstr), jsStr);
 
 
-                string checkTaxnoURL = urlMaker.DKRZSBURL;
-                Dictionary<string, string> yearMonth = new Dictionary<string, string>
+                string dkrzsbURL = urlMaker.DKRZSBURL;
+                Dictionary<string, string> sqtj = new Dictionary<string, string>
                     {
                         {"id", "sqscdktjbb"},
                         {"cert", taxCode},
                         {"token", token},
                         {"tjyf", tjstr},
                         {"ymbb", GetBB()},
-                        {"sign", qrrzlxerrsuc},
+                        {"sign", sign},
                         {"_", CountNumber.Number.ToString()}
                     };
 
                 Logger.Info("Invoke SendPostRequest", moduleName);
-                response = HttpHelper.SendRequest(checkTaxnoURL, null, yearMonth, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                response = HttpHelper.SendRequest(dkrzsbURL, null, sqtj, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
                 token = response.key2;
                 lastResult = response.key3;
 
@@ -2958,24 +2958,24 @@ namespace FPDKLib
                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zzsfpV1.0.js");
                 string jsStr = File.ReadAllText(path);
 
-                string qrrzlxerrsuc = ExecuteScript(string.Format("{0}('{1}')", "jm_md5", tjstr), jsStr);
+                string sign = ExecuteScript(string.Format("{0}('{1}')", "jm_md5", tjstr), jsStr);
 
 
-                string checkTaxnoURL = urlMaker.DKRZSBURL;
-                Dictionary<string, string> yearMonth = new Dictionary<string, string>
+                string dkrzsbURL = urlMaker.DKRZSBURL;
+                Dictionary<string, string> cxtj = new Dictionary<string, string>
                     {
                         {"id", "qxsb"},
                         {"cert", taxCode},
                         {"token", token},
                         {"tjyf", tjstr},
                         {"ymbb", GetBB()},
-                        {"sign", qrrzlxerrsuc},
+                        {"sign", sign},
                         {"_", CountNumber.Number.ToString()}
                     };
 
                 Logger.Info("Invoke SendPostRequest", moduleName);
                 //"{resultMsg=, resultCode=00}"
-                response = HttpHelper.SendRequest(checkTaxnoURL, null, yearMonth, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                response = HttpHelper.SendRequest(dkrzsbURL, null, cxtj, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
                 token = response.key2;
 
                 int retCode;
@@ -3073,22 +3073,22 @@ namespace FPDKLib
                     lastResult = ERROR_TAXCODE_TOKEN;
                     return -1;
                 }
-                int gethqssq;
+                int getdktjdq;
 
                 //先查询
-                gethqssq = Dktjdq();
-                if (gethqssq != 1) return -1;
+                getdktjdq = Dktjdq();
+                if (getdktjdq != 1) return -1;
                 if (GetKey(3)!="20") return -1;
                 string dktjstr = GetKey(9);
                 tjsjstr = HttpUtility.UrlEncode(dktjstr, Encoding.UTF8);            
              
                 tjstr = GetKey(10);
                 string forsignstr = tjstr + rtype;
-                string path1 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zzsfpV1.0.js");
-                string jsStr1 = File.ReadAllText(path1);
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zzsfpV1.0.js");
+                string jsStr = File.ReadAllText(path);
 
-                string tjsjsign1 = ExecuteScript(string.Format("{0}('{1}')", "jm_md5", forsignstr), jsStr1);      
-                string checkTaxnoURL1 = urlMaker.DKRZSBURL;
+                string sign = ExecuteScript(string.Format("{0}('{1}')", "jm_md5", forsignstr), jsStr);      
+                string dkrzsbURL = urlMaker.DKRZSBURL;
                 Dictionary<string, string> qrsb = new Dictionary<string, string>
                     {
                         {"id", "qrsb"},
@@ -3097,11 +3097,11 @@ namespace FPDKLib
                         {"tjyf", tjstr},
                         {"ymbb", GetBB()},
                         {"rtype",rtype },
-                        {"sign", tjsjsign1},
+                        {"sign", sign},
                         {"_", CountNumber.Number.ToString()}
                     };
                 Logger.Info("Invoke SendPostRequest", moduleName);
-                response = HttpHelper.SendRequest(checkTaxnoURL1, null, qrsb, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                response = HttpHelper.SendRequest(dkrzsbURL, null, qrsb, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
                 if (response.key1 == "200")
                 {
                     //签名
@@ -3115,7 +3115,7 @@ namespace FPDKLib
                     }
                     else
                     {
-                        if (FPDKCrypt.SignData(dktjstr.Trim() + response.key2.Trim(), "", FPDKLib.FPDKCrypt.SignDataType.SignDataType_Detached) == 0)   //现在不使用userpin了
+                        if (FPDKCrypt.SignData(dktjstr.Trim() + response.key2.Trim(), "", FPDKCrypt.SignDataType.SignDataType_Detached) == 0)   //现在不使用userpin了
                         {
                             tjsjsign = FPDKCrypt.SignCode;
                         }
@@ -3127,10 +3127,9 @@ namespace FPDKLib
                     }
                     rtype = "1";
                     string forsignstr2 = tjstr + tjsjsign + rtype + dktjstr;
-                    string tjsjsign2 = ExecuteScript(string.Format("{0}('{1}')", "jm_md5", forsignstr2), jsStr1);
+                    string sign2 = ExecuteScript(string.Format("{0}('{1}')", "jm_md5", forsignstr2), jsStr);
                     string tjsjsignA = HttpUtility.UrlEncode(tjsjsign, Encoding.UTF8);
 
-                    string checkTaxnoURL2 = urlMaker.DKRZSBURL;
                     Dictionary<string, string> qrsb2 = new Dictionary<string, string>
                         {
                             {"id", "qrsb"},
@@ -3141,12 +3140,12 @@ namespace FPDKLib
                             {"tjsjstr", dktjstr},
                             {"ymbb", GetBB()},
                             {"rtype",rtype },
-                            {"sign", tjsjsign2},
+                            {"sign", sign2},
                             {"_", CountNumber.Number.ToString()}
                         };
 
                     Logger.Info("Invoke SendPostRequest", moduleName);
-                    response = HttpHelper.SendRequest(checkTaxnoURL2, null, qrsb2, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                    response = HttpHelper.SendRequest(dkrzsbURL, null, qrsb2, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
 
                     int retCode;
                     if (int.TryParse(response.key1, out retCode))
@@ -3656,7 +3655,7 @@ namespace FPDKLib
                     publickey = ExecuteScript(string.Format("{0}('{1}','{2}','{3}','{4}','{5}')", "ck", taxCode, querymm.Item2, "", querymm.Item3, token), jsStr);
                 Logger.Info("publickey:" + publickey, moduleName);
 
-                Dictionary<string, string> dmln = new Dictionary<string, string>
+                Dictionary<string, string> download = new Dictionary<string, string>
                     {
                         {"cert", taxCode},
                         {"type", "HELLO"},
@@ -3667,11 +3666,11 @@ namespace FPDKLib
                         {"_", CountNumber.Number.ToString()}
                     };
                 Logger.Info("Invoke SendPostRequest", moduleName);
-                response = HttpHelper.SendRequest(downloadURL, null, dmln, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
+                response = HttpHelper.SendRequest(downloadURL, null, download, "POST", "application/x-www-form-urlencoded;charset=UTF-8");
                 if (response.key1 != "01") return 0;
                 string downloadURL2 = urlMaker.DOWNLOADTS_ALTER + "ymbb=" + GetBB() + "&ts=" + querymm.Item2 + "&publickey=" + publickey;
 
-                dmln = new Dictionary<string, string>
+                download = new Dictionary<string, string>
                     {
                         {"randomKey", token},
                         {"token", token}, 
@@ -3685,7 +3684,7 @@ namespace FPDKLib
                         {"_", CountNumber.Number.ToString()}
                     };
                 Logger.Info("Invoke SendPostRequest", moduleName);
-                response = HttpHelper.SendRequest(downloadURL2, dmln, null, "POST",
+                response = HttpHelper.SendRequest(downloadURL2, download, null, "POST",
                     "text/html, application/xhtml+xml, image/jxr, */*");
                 return 0;
             }
