@@ -279,9 +279,7 @@ namespace FPDKLib
                 else
                 {
                     Logger.Info("Invoke AuthMaker.MakeAuth", moduleName);
-                    string tc = AuthMaker.MakeAuth(serverPacket);
-
-                    clientAuthCode = tc;
+                    clientAuthCode = AuthMaker.MakeAuth(serverPacket);
                 }
                 string currdate = GetTime();
                 Dictionary<string, string> authPostData = new Dictionary<string, string>()
@@ -433,11 +431,9 @@ namespace FPDKLib
                 Logger.Info(string.Format("LoginTest - try Login i={0} time",i), moduleName);
                 returnValue = LoginEx();
                 string strSearch = "打开加密设备时验证用户口令";
-                int index = -1;
-                index = lastResult.IndexOf(strSearch);
+                int index = lastResult.IndexOf(strSearch);
                 string strSearch2 = "生成客户端认证请求失败，验证口令失败";
-                int index2 = -1;
-                index2 = lastResult.IndexOf(strSearch2);
+                int index2 = lastResult.IndexOf(strSearch2);
                 if (index == 0 || index2 == 0)
                 {
                     break;
@@ -1107,7 +1103,7 @@ namespace FPDKLib
         /// <param name="url">资源地址</param>
         public void SetUrl(string url)
         {
-            Logger.Info(string.Format("Enter SetUrl"), moduleName);
+            Logger.Info("Enter SetUrl", moduleName);
             Logger.Info(string.Format("Set url to: {0}", url), moduleName);
             urlBase = url.EndsWith("/") ? url.Substring(0, url.Length - 1) : url;
             urlMaker = new URLMaker(urlBase);
@@ -2390,8 +2386,7 @@ namespace FPDKLib
                 if (zt == "0")
                 {
                     oper = "dq";
-                    int gethqssq;
-                    gethqssq = Hqssq();
+                    int gethqssq = Hqssq();
                     if (gethqssq != 1) return gethqssq;
                     tjyfstr1 = GetKey(3);
                    //"{resultMsg=, resultCode=00, ssq=201908}"
@@ -2869,8 +2864,7 @@ namespace FPDKLib
                 }
                 String tjstr = "";
 
-                int gethqssq;
-                gethqssq = Hqssq();
+                int gethqssq = Hqssq();
                 if (gethqssq != 1) return gethqssq;
                 tjstr = GetKey(3).Split(new char[] { ';' })[0];
 
@@ -2949,8 +2943,7 @@ namespace FPDKLib
                 }
                 String tjstr = "";
 
-                int gethqssq;
-                gethqssq = Hqssq();
+                int gethqssq = Hqssq();
                 if (gethqssq != 1) return gethqssq;
                 tjstr = GetKey(3).Split(new char[] { ';' })[0];
 
@@ -3073,10 +3066,8 @@ namespace FPDKLib
                     lastResult = ERROR_TAXCODE_TOKEN;
                     return -1;
                 }
-                int getdktjdq;
-
                 //先查询
-                getdktjdq = Dktjdq();
+                int getdktjdq = Dktjdq();
                 if (getdktjdq != 1) return -1;
                 if (GetKey(3)!="20") return -1;
                 string dktjstr = GetKey(9);
