@@ -13,7 +13,7 @@ namespace FPDKLib.Tests
         internal const int WrongPinCode = 0x0A000024;
 
         /// <summary>
-        /// A helper that starts behind the licence check, as PLAN.md allows for tests only.
+        /// A helper that starts behind the licence check, as only the tests may.
         /// </summary>
         internal static FPDKHelper Licensed()
         {
@@ -27,7 +27,7 @@ namespace FPDKLib.Tests
         {
             var helper = new FPDKHelper();
             helper.SetUrl("http://127.0.0.1:9");
-            helper.SetTaxCode("91330100MA2STUB01X");
+            helper.SetTaxCode(PlatformSession.TaxCode);
             helper.SetPassword(Pin);
 
             Assert.Equal(-1, helper.Login());
@@ -50,7 +50,7 @@ namespace FPDKLib.Tests
             Assert.Equal("未设置URL", helper.GetLastResult());
 
             helper.SetUrl("http://127.0.0.1:9/");
-            helper.SetTaxCode("91330100MA2STUB01X");
+            helper.SetTaxCode(PlatformSession.TaxCode);
             Assert.Equal(-1, helper.Gxcx());
             Assert.Equal("税号或者TOKEN为空", helper.GetLastResult());
             Assert.Equal(-1, helper.Login());
